@@ -1,5 +1,6 @@
 namespace MsiInstaller{
 	using System;
+	using System.Globalization;
 	using Microsoft.Win32;
 
 	public class DotNetDetector
@@ -35,7 +36,7 @@ namespace MsiInstaller{
 			bool foundMinimum  = false;
 			try{
 				if(strCommonVersion != null && strCommonVersion.Length > 0){
-					decimal dotNetVersion      = Decimal.Parse(strCommonVersion);
+					decimal dotNetVersion      = Decimal.Parse(strCommonVersion, CultureInfo.InvariantCulture);
 
 					DotNetVersionType baseVersion  = DotNetDetector.DotNetVersionType.None;
 					int sp               = Int32.Parse(servicePack);
@@ -109,6 +110,7 @@ namespace MsiInstaller{
 					if(foundBaseVersion){
 						foundMinimum = (Convert.ToInt32(dotNetRegKey.GetValue(REGKEY_DOTNET_SERVICEPACK_VALUE_NAME, 0)) >= servicePack );
 					}
+					dotNetRegKey.Close();
 				}
 			}catch(Exception){
 				foundMinimum = false;

@@ -15,6 +15,7 @@ namespace MsiInstaller{
 		private const string CMD_RUNMSI_ONLY = "/msi";
 
 		private const int SUCCESS              = 0;
+		private const int SUCCESS_REBOOT_REQUIRED = 3010;
 		private const int ERROR_INVALID_CONFIGURATION_FILE = -1;
 		private const int ERROR_INSTALLER_FILE_NOT_FOUND   = -2;
 		private const int ERROR_EXCEPTION_PROGRAM_FAILURE  = -3;
@@ -45,7 +46,8 @@ namespace MsiInstaller{
 				Console.WriteLine("Checking .Net Framework Version...");
 				string dotnetCommandLine = string.Format(NETINSTALLER_CMD_LINE_ARGS, pathToInstallerProgram);
 				string[] sortedAndRepackedCommandArgs = dotnetCommandLine.Split(',');
-				RunNetInstaller(sortedAndRepackedCommandArgs);
+				int exitCode = RunNetInstaller(sortedAndRepackedCommandArgs);
+				if(exitCode != Program.SUCCESS && exitCode != Program.SUCCESS_REBOOT_REQUIRED) return exitCode;
 			}
 			Console.WriteLine("Running optional task and IxroRa Installer...");
 			return RunOptionalTaskAndMSIPackage(pathToInstallerProgram);
@@ -54,6 +56,13 @@ namespace MsiInstaller{
 		private static void ProcessCommandLineArgs(string[] args)
 		{
 			if((args != null) && (args.Length > 0)){
+				// quote the value of an argument with spaces, as in PROP="C:\My Folder"
+				for(int i = 0; i < args.Length; i++){
+					if(args[i].IndexOf(' ') >= 0){
+						int eqPos = args[i].IndexOf('=') + 1;
+						args[i] = args[i].Substring(0, eqPos) + "\"" + args[i].Substring(eqPos) + "\"";
+					}
+				}
 				m_bSkipDotNetCheck = string.Equals(args[0].Trim().ToLower(), CMD_RUNMSI_ONLY);
 				if(args.Length > 0){
 					if(!m_bSkipDotNetCheck){
@@ -97,8 +106,10 @@ namespace MsiInstaller{
 			RunOptionalTaskIfConfigured(ConfigSettings.ReadConfigFile(strIniFileToRead, INI_OPTIONAL_TASK_KEY));
 
 			string msiToExecuteOnDotNetSuccess =  ConfigSettings.ReadConfigFile(strIniFileToRead, INI_PRODUCT_FILE_KEY);
-			if(msiToExecuteOnDotNetSuccess == null || msiToExecuteOnDotNetSuccess.Trim().Length == 0 || string.Compare(msiToExecuteOnDotNetSuccess, Path.GetFileName(msiToExecuteOnDotNetSuccess), true) == 0 ){
+			if(msiToExecuteOnDotNetSuccess == null || msiToExecuteOnDotNetSuccess.Trim().Length == 0){
 				msiToExecuteOnDotNetSuccess =  Path.ChangeExtension(strIniFileToRead, EXT_MSI);
+			}else if(string.Compare(msiToExecuteOnDotNetSuccess, Path.GetFileName(msiToExecuteOnDotNetSuccess), true) == 0 ){
+				msiToExecuteOnDotNetSuccess =  Path.Combine(Path.GetDirectoryName(strIniFileToRead), msiToExecuteOnDotNetSuccess);
 			}
 
 			string msiLogFile = Path.Combine(Path.GetTempPath(), MSIEXEC_LOG_FILE);

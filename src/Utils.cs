@@ -141,6 +141,10 @@ namespace MsiInstaller{
 			process.StartInfo                 = psi;
 			try{
 				process.Start();
+				if(!bUseShellExecute){
+					process.BeginOutputReadLine(); //drain the redirected output so that the process cannot block on it
+					process.BeginErrorReadLine();
+				}
 			}catch(Exception ex){
 				exitCode = -2; //command not found
 				process  = null;
@@ -155,6 +159,8 @@ namespace MsiInstaller{
 					exitCode = process.ExitCode;
 					Program.Log(string.Format("Process Exit Code: {0}", exitCode));
 				}
+				process.Close();
+			}else if(process != null){
 				process.Close();
 			}
 			return exitCode;

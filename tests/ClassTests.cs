@@ -2,10 +2,12 @@ namespace MsiInstaller.Tests{
 	#region Using Directives
 	using System;
 	using System.Collections.Generic;
+	using System.Globalization;
 	using System.IO;
 	using System.Net;
 	using System.Net.Sockets;
 	using System.Text;
+	using System.Threading;
 	using Microsoft.Win32;
 	using MsiInstaller.AppUpdater;
 	using Xunit;
@@ -47,6 +49,11 @@ namespace MsiInstaller.Tests{
 			SetDotNet(@"v4\Full", "Release", 461808, 0);
 			Assert.True(DotNetDetector.MinimumDotNetFrameworkInstalled("4.72", "0", out strVersionInfo));
 			Assert.Equal(".Net v4.7.2 sp0", strVersionInfo);
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			bool bFoundWithCommaCulture = DotNetDetector.MinimumDotNetFrameworkInstalled("4.72", "0", out strVersionInfo);
+			Thread.CurrentThread.CurrentCulture = culture;
+			Assert.True(bFoundWithCommaCulture);
 			SetDotNet(@"v4\Full", "Release", 461807, 0);
 			Assert.False(DotNetDetector.MinimumDotNetFrameworkInstalled("4.72", "0", out strVersionInfo));
 		}

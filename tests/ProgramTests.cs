@@ -65,11 +65,11 @@ namespace MsiInstaller.Tests{
 			File.WriteAllText(strProduct, "");
 			string strIni = string.Format("NetInstaller=/v 4.72 /sp 0 /url {0} /timeout 60 /args /q\nProductFile={1}\n", Path.Combine(m_strBin, "ndp472.exe"), strProduct);
 
-			Assert.Equal(0, Run(strIni, "A=1", "B=2"));
+			Assert.Equal(0, Run(strIni, "A=1", "\"B=C:\\My Files\""));
 			Assert.Contains("Checking .Net Framework Version...", m_strOutput);
 			Assert.Contains(" - Upgrade required!", m_strOutput);
 			Assert.Contains("Process Exit Code: 0", m_strOutput);
-			Assert.Contains("Package: " + strProduct + "\nProperties: A=1 B=2", MsiLog());
+			Assert.Contains("Package: " + strProduct + "\nProperties: A=1|B=C:\\My Files\n", MsiLog());
 		}
 
 		[Fact]
@@ -88,16 +88,17 @@ namespace MsiInstaller.Tests{
 		}
 
 		[Fact]
-		public void BareProductFileFallsBackToMsiBesideExe()
+		public void BareProductFileIsTakenFromExeFolder()
 		{
 			Run("ProductFile=Other.msi", "/msi");
-			Assert.Contains("Package: " + Path.Combine(m_strFolder, "MsiInstaller.msi"), MsiLog());
+			Assert.Contains("Package: " + Path.Combine(m_strFolder, "Other.msi"), MsiLog());
 		}
 
 		[Fact]
-		public void LogSwitchWritesNetInstallerLogWithFailedDownload()
+		public void LogSwitchWritesNetInstallerLogAndFailedDownloadStopsBeforeMsiexec()
 		{
-			Run("NetInstaller=/log /v 4.72 /sp 0 /url http://127.0.0.1:1/ndp472.exe");
+			Assert.Equal(-2 & 0xFF, Run("NetInstaller=/log /v 4.72 /sp 0 /url http://127.0.0.1:1/ndp472.exe"));
+			Assert.False(File.Exists(Path.Combine(m_strTemp, "msi_log_file.txt")));
 			string strLog = File.ReadAllText(Directory.GetFiles(m_strTemp, "NetInstaller_*.txt")[0]);
 			Assert.Contains("Download failed", strLog);
 			Assert.Contains("Downloaded program not found.", strLog);
