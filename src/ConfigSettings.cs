@@ -88,9 +88,9 @@ namespace MsiInstaller{
 				try{
 					m_strConfigFile = System.IO.Path.GetFullPath(value);
 					if(!System.IO.File.Exists(m_strConfigFile)){
-						string configFileInCurrrenPath = System.IO.Path.GetFullPath(ConfigSettings.CURRENT_PATH + System.IO.Path.GetFileName(m_strConfigFile));
-						if(System.IO.File.Exists(configFileInCurrrenPath))
-							m_strConfigFile = configFileInCurrrenPath;
+						string configFileInCurrentPath = System.IO.Path.GetFullPath(ConfigSettings.CURRENT_PATH + System.IO.Path.GetFileName(m_strConfigFile));
+						if(System.IO.File.Exists(configFileInCurrentPath))
+							m_strConfigFile = configFileInCurrentPath;
 					}
 				}catch(Exception){
 					try{

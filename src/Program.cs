@@ -41,16 +41,16 @@ namespace MsiInstaller{
     {
 			Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
 			ProcessCommandLineArgs(args);
-			string pathToInstallerProgram = utils.DetermineFriendFile(EXT_INI);
+			string pathToIniFile = utils.DetermineFriendFile(EXT_INI);
 			if(!m_bSkipDotNetCheck){
 				Console.WriteLine("Checking .Net Framework Version...");
-				string dotnetCommandLine = string.Format(NETINSTALLER_CMD_LINE_ARGS, pathToInstallerProgram);
-				string[] sortedAndRepackedCommandArgs = dotnetCommandLine.Split(',');
-				int exitCode = RunNetInstaller(sortedAndRepackedCommandArgs);
+				string dotnetCommandLine = string.Format(NETINSTALLER_CMD_LINE_ARGS, pathToIniFile);
+				string[] netInstallerArgs = dotnetCommandLine.Split(',');
+				int exitCode = RunNetInstaller(netInstallerArgs);
 				if(exitCode != Program.SUCCESS && exitCode != Program.SUCCESS_REBOOT_REQUIRED) return exitCode;
 			}
 			Console.WriteLine("Running optional task and IxroRa Installer...");
-			return RunOptionalTaskAndMSIPackage(pathToInstallerProgram);
+			return RunOptionalTaskAndMSIPackage(pathToIniFile);
     }
 
 		private static void ProcessCommandLineArgs(string[] args)
