@@ -165,7 +165,7 @@ namespace MsiInstaller{
 
 							Log(string.Format(".Net Installer Time: {0}", DateTime.Now.Subtract(exeAndWaitTime)));
 						}else{
-							Log(string.Format("Downloaded program not found."));
+							Log("Downloaded program not found.");
 							exitCode = Program.ERROR_INSTALLER_FILE_NOT_FOUND;
 						}
 					}else{

@@ -57,7 +57,7 @@ namespace MsiInstaller.Tests{
 		}
 		#endregion
 
-		#region Jobs
+		#region Runs
 		[Fact]
 		public void BootstrapRunInstallsDotNetThenStartsMsiexecWithAllArgs()
 		{
